@@ -1,5 +1,3 @@
-using Assets.Scripts.Gameplay;
-using DurakGame.Network;
 using System;
 using System.Collections;
 using System.Collections.Generic;

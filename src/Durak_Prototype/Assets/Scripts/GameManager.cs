@@ -2065,7 +2065,7 @@ public class GameManager : MonoBehaviour
         SetMatchVipCrown(playerBadge, IsVipPlus(PlayerDataStore.Data.accountRole));
     }
 
-    static string RomanRank(int rank)
+    internal static string RomanRank(int rank)
     {
         string[] names = { "I", "II", "III", "IV", "V", "VI", "VII", "VIII", "IX", "X" };
         return names[Mathf.Clamp(rank, 1, 10) - 1];
@@ -2224,7 +2224,7 @@ public class GameManager : MonoBehaviour
         mark.fontStyle = FontStyles.Bold;
     }
 
-    static Sprite LoadArtSprite(string resourcePath)
+    internal static Sprite LoadArtSprite(string resourcePath)
     {
         Sprite direct = Resources.Load<Sprite>(resourcePath);
         if (direct != null) return direct;
@@ -2813,7 +2813,7 @@ public class GameManager : MonoBehaviour
         return go;
     }
 
-    static void DecorateHudPanel(GameObject panel)
+    internal static void DecorateHudPanel(GameObject panel)
     {
         panel.AddComponent<Shadow>().effectColor=new Color(0,0,0,.26f);
         Shadow shadow=panel.GetComponent<Shadow>();
@@ -2884,7 +2884,7 @@ public class GameManager : MonoBehaviour
         return Sprite.Create(atlas, new Rect(column * w, row * h, w, h), new Vector2(.5f,.5f), 100f);
     }
 
-    static Sprite RankSprite(int rank)
+    internal static Sprite RankSprite(int rank)
     {
         rank = Mathf.Clamp(rank, 1, 10);
         int column = rank <= 5 ? rank - 1 : rank - 6;

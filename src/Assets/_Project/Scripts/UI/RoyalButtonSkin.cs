@@ -342,7 +342,7 @@ public static class RoyalButtonSkin
         return RoyalUiArt.Panel(width, height, radius, border, bottom, edge, name);
     }
 
-    static float RoundedDistance(int x, int y, int width, int height, int radius, int inset = 0)
+    internal static float RoundedDistance(int x, int y, int width, int height, int radius, int inset = 0)
     {
         var left = (float)inset; var right = width - 1 - inset; var bottom = (float)inset; var top = height - 1 - inset;
         var cx = Mathf.Clamp(x, left + radius, right - radius); var cy = Mathf.Clamp(y, bottom + radius, top - radius);

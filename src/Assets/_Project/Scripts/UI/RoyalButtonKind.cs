@@ -1,0 +1,1 @@
+public enum RoyalButtonKind { Primary, Secondary, Surface, Action, Shop, Success, Danger, MatchQuiet, MatchReady }
