@@ -106,7 +106,7 @@ public sealed class Session
     }
 
     public static string Clean(string text) =>
-        Regex.Replace(Regex.Replace(text ?? string.Empty, "<[^>]*>", string.Empty), @"\s+", " ").Trim();
+        Regex.Replace(Regex.Replace(text ?? string.Empty, "<[^>]*>", " "), @"\s+", " ").Trim();
 
     static string Label(GameObject node) =>
         string.Join(" | ", node.GetComponentsInChildren<TMP_Text>().Select(text => Clean(text.text)).Where(text => text.Length > 0));
