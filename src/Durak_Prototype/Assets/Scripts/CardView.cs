@@ -47,14 +47,9 @@ public class CardView : MonoBehaviour, IPointerClickHandler, IBeginDragHandler, 
 
     void Label(string name, string value, Vector2 anchor, Vector2 position, Vector2 size, float fontSize, Color color)
     {
-        GameObject node = new GameObject(name, typeof(RectTransform), typeof(CanvasRenderer), typeof(TextMeshProUGUI));
-        node.transform.SetParent(face, false);
-        RectTransform rect = node.GetComponent<RectTransform>();
-        rect.anchorMin = rect.anchorMax = anchor; rect.anchoredPosition = position; rect.sizeDelta = size;
-        TextMeshProUGUI text = node.GetComponent<TextMeshProUGUI>();
-        RoyalTheme.ConfigureText(text);
-        text.text = value; text.fontSize = fontSize; text.color = color; text.fontStyle = FontStyles.Bold;
-        text.alignment = TextAlignmentOptions.Center; text.raycastTarget = false;
+        TMP_Text text = MainMenuController.Text(face, name, value, anchor, position, size, fontSize, TextAlignmentOptions.Center);
+        text.color = color;
+        text.fontStyle = FontStyles.Bold;
     }
 
     public void SetSelected(bool selected)
