@@ -159,10 +159,14 @@ public sealed class Session
     static string Letters(string text) => new string(text.Where(char.IsLetterOrDigit).ToArray()).ToUpperInvariant();
 
     /// The top-most visible target whose label or name is the one asked for: first exactly, then by its
-    /// letters and digits, then by their beginning. "PARENT/NAME" picks a target by its parent's name.
+    /// letters and digits, then by their beginning. "PARENT/NAME" picks a target by its parent's name;
+    /// "LABEL#N" the N-th of several alike, in drawing order.
     static GameObject Target(string wanted, Func<GameObject, bool> kind)
     {
         var candidates = Visible().Where(kind).ToList();
+        int pick = 0;
+        var numbered = Regex.Match(wanted, @"^(.*)#(\d+)$");
+        if (numbered.Success) { wanted = numbered.Groups[1].Value; pick = int.Parse(numbered.Groups[2].Value); }
         if (wanted.Contains('/'))
         {
             string[] parts = wanted.Split('/', 2);
@@ -180,8 +184,8 @@ public sealed class Session
         };
         foreach (Func<string, bool> tier in tiers)
         {
-            GameObject found = candidates.LastOrDefault(node => names.Any(name => tier(name(node))));
-            if (found != null) return found;
+            var found = candidates.Where(node => names.Any(name => tier(name(node)))).ToList();
+            if (found.Count > 0) return pick > 0 ? found.ElementAtOrDefault(pick - 1) : found[^1];
         }
         return null;
     }
