@@ -78,7 +78,9 @@ public class AiMatchTests
         game.Do("key r");
         Assert.Equal(6, game.HandCards().Count);
         Assert.Equal(coins - 100, PlayerDataStore.Data.coins);
-        Assert.Contains("button [SURRENDER]", game.Screen);
+        game.Do("click SURRENDER");
+        Assert.Contains("You surrendered - 100 Coins lost", game.Screen);
+        Assert.Equal(coins - 100, PlayerDataStore.Data.coins);
     }
 
     [Fact]

@@ -57,6 +57,9 @@ public sealed class Api
 
     public JsonElement Post(string path, object body = null) => Read(Send(HttpMethod.Post, path, body ?? new { }));
 
+    public JsonElement Upload(string path, byte[] png) =>
+        Read(http.PostAsync(path, new MultipartFormDataContent { { new ByteArrayContent(png), "file", "picture.png" } }).Result);
+
     public static JsonElement Read(HttpResponseMessage response)
     {
         string text = response.Content.ReadAsStringAsync().Result;

@@ -108,6 +108,9 @@ public class MultiplayerTests
         Assert.Contains("24 CARDS • 50 COINS • PUBLIC", lobby);
         Assert.Contains("ALICE", lobby);
         Assert.Contains("BOB", lobby);
+
+        game.Do("click LOG OUT").WaitFor("button [SIGN IN]");
+        Assert.Equal(1, Room(marta, "Bob Table").GetProperty("playerCount").GetInt32());
     }
 
     [Fact]
@@ -116,9 +119,12 @@ public class MultiplayerTests
         using var server = new Server();
         var game = new Game(server).SignIn("alice", "alice123");
         Api bob = server.Login("bob", "bob123"), alice = server.Login("alice", "alice123");
+        bob.Upload("/api/player/profile-picture", new UnityEngine.Texture2D(4, 4, UnityEngine.TextureFormat.RGBA32, false).EncodeToPNG());
         string matchId = StartMatch(game, "Duel", bob);
         string path = "/api/matches/" + matchId;
         Assert.Equal(4900, Coins(alice));
+        for (int i = 0; i < 30 && game.Lines.Contains("?"); i++) game.Session.Wait(.1);
+        Assert.DoesNotContain("?", game.Lines); // bob's picture replaced the opponent's "?"
 
         // emotes both ways
         game.Do("click EMOTES", "click wow");
