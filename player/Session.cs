@@ -144,6 +144,11 @@ public sealed class Session
             {
                 output.AppendLine("clickable " + node.name);
             }
+            else if (node.GetComponent<Image>() is Image picture && picture.enabled && picture.sprite != null &&
+                     node.transform.parent != null && node.transform.parent.GetComponent<Mask>() != null)
+            {
+                output.AppendLine("picture " + node.transform.parent.name + "/" + node.name);
+            }
             else if (node.GetComponent<TMP_Text>() is TMP_Text text && Clean(text.text).Length > 0)
             {
                 output.AppendLine(Clean(text.text));

@@ -42,6 +42,7 @@ public class PictureTests
 
             var restarted = new Game(null, game.DataPath).Offline();
             AssertCentredSquare(PlayerDataStore.ProfileAvatarSprite);
+            Assert.Contains("picture Avatar/Portrait", restarted.Screen);
 
             string text = Path.Combine(game.DataPath, "notes.txt");
             File.WriteAllText(text, "not an image");
