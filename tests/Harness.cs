@@ -84,11 +84,12 @@ public sealed class Game
 
     public string Screen => Session.Show();
 
-    /// Runs each command as typed at the player, refusing one that finds nothing to act on.
+    /// Runs each command as typed at the player, once no request is on its way, refusing one that finds nothing to act on.
     public Game Do(params string[] commands)
     {
         foreach (string command in commands)
         {
+            while (EngineLoop.HasPendingWebRequests) Session.Frame(); // as a person waits for the screen to settle
             string output = Session.Execute(command);
             Assert.True(!output.StartsWith("nothing") && !output.StartsWith("no ") && !output.Contains("cannot be clicked") && !output.StartsWith("unknown"),
                 command + ": " + output + "\n" + Screen);
