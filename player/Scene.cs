@@ -12,11 +12,7 @@ public static class Scene
 
     public static void Load()
     {
-        EngineLoop.Reset();
-        foreach (MethodInfo method in typeof(GameManager).Assembly.GetTypes()
-                     .SelectMany(type => type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
-                     .Where(method => method.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>() != null))
-            method.Invoke(null, null);
+        EngineLoop.Reset(); // as entering play mode: also runs the [RuntimeInitializeOnLoadMethod]s
 
         var canvas = new GameObject("Canvas", typeof(RectTransform), typeof(Canvas));
         canvas.GetComponent<RectTransform>().sizeDelta = CanvasSize;
