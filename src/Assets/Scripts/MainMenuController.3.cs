@@ -226,14 +226,7 @@ public sealed partial class MainMenuController : MonoBehaviour
             yield break;
         }
         PlayerDataStore.ApplyServerProfile(profile);
-        Transform avatar = homePage.transform.Find("PlayPanel/AvatarFrame/Avatar");
-        Image portrait = avatar != null ? avatar.Find("Portrait").GetComponent<Image>() : null;
-        if (portrait != null)
-        {
-            portrait.sprite = PlayerDataStore.ProfileAvatarSprite ?? ProfileAvatarPicker.DefaultPortrait;
-            string name = string.IsNullOrWhiteSpace(PlayerDataStore.Data.playerName) ? "PLAYER" : PlayerDataStore.Data.playerName;
-            avatar.Find("Initial").GetComponent<TMP_Text>().text = portrait.sprite == null ? name.Substring(0, 1).ToUpperInvariant() : string.Empty;
-        }
+        homePage.GetComponentInChildren<ProfileAvatarPicker>(true).RefreshPortrait();
         settingsDialog.SetActive(false);
         ShowToast("Profile picture removed");
     }

@@ -151,7 +151,7 @@ public sealed class ProfileAvatarPicker : MonoBehaviour, IPointerEnterHandler, I
         notify?.Invoke("Profile picture updated");
     }
 
-    private void RefreshPortrait()
+    internal void RefreshPortrait()
     {
         if (portrait == null) return;
         Sprite sprite = PlayerDataStore.ProfileAvatarSprite;
