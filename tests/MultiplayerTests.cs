@@ -111,6 +111,13 @@ public class MultiplayerTests
 
         game.Do("click LOG OUT").WaitFor("button [SIGN IN]");
         Assert.Equal(1, Room(marta, "Bob Table").GetProperty("playerCount").GetInt32());
+
+        // the second sign-in polls the room list again
+        server.Login("admin", "admin123").Post("/api/rooms", new { name = "Admin Hall", maxPlayers = 2, bet = 10, deckSize = 24, isPrivate = false, password = "" });
+        game.SignIn("alice", "alice123").Do("click MULTIPLAYER");
+        game.WaitFor("Admin Hall", 3.5);
+        game.Do("click Room_Admin Hall/JOIN");
+        game.WaitFor("ADMIN HALL", 2);
     }
 
     [Fact]

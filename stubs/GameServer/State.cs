@@ -293,8 +293,8 @@ public sealed partial class Store
         string key = a.Id + "|" + r.OperationId;
         if (!string.IsNullOrWhiteSpace(r.OperationId) && aiByOperation.TryGetValue(key, out string existing))
             return AiStartReply(a, aiMatches[existing]);
-        if (r.Stake is not (0 or 100 or 250 or 500)) throw new ApiError(400, "stake must be 0, 100, 250 or 500");
-        if (a.Coins < r.Stake) throw new ApiError(400, "Not enough coins for this stake");
+        if (r.Stake is not (0 or 100 or 250 or 500)) throw new ApiError(400, "stake must be 0, 100, 250 or 500.");
+        if (a.Coins < r.Stake) throw new ApiError(400, "Not enough coins for this stake.");
 
         const string ranks = "6789TJQKA";
         var deck = "CDHS".SelectMany(suit => ranks.Select(rank => suit.ToString() + rank)).ToArray();

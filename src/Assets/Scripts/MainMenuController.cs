@@ -137,6 +137,7 @@ public sealed partial class MainMenuController : MonoBehaviour
     private void CompleteLogOut()
     {
         StopAllCoroutines();
+        roomPollRoutine = null;
         progressionRequestBusy = staffRequestBusy = roomRequestBusy = false;
         AuthSession.End();
         menuRoot.SetActive(false);
@@ -146,6 +147,7 @@ public sealed partial class MainMenuController : MonoBehaviour
     {
         if (!PlayerProfileService.IsSessionExpiredError(message)) return false;
         StopAllCoroutines();
+        roomPollRoutine = null;
         progressionRequestBusy = staffRequestBusy = roomRequestBusy = false;
         currentRoomId = string.Empty;
         if (gameManager != null) gameManager.enabled = false;
