@@ -381,7 +381,7 @@ public static class PlayerProfileService
         }
     }
 
-    private static IEnumerator SendRaw(
+    internal static IEnumerator SendRaw(
         string method,
         string path,
         byte[] body,

@@ -27,15 +27,12 @@ public sealed class StaffUserListDto
 
 public static class StaffService
 {
-    const string BaseUrl = "https://api.cardgame.example";
-    const int TimeoutSeconds = 20;
-
     public static IEnumerator Search(bool admin, string query, Action<StaffUserDto[]> onSuccess, Action<string> onFailure)
     {
         string json = null;
         string failure = null;
         string scope = admin ? "/api/admin/users" : "/api/moderation/users";
-        yield return Send("GET", scope + "?query=" + UnityWebRequest.EscapeURL(query ?? string.Empty), null, request => json = request.downloadHandler.text, error => failure = error);
+        yield return PlayerProfileService.SendRaw("GET", scope + "?query=" + UnityWebRequest.EscapeURL(query ?? string.Empty), null, request => json = request.downloadHandler.text, error => failure = error);
         if (!string.IsNullOrWhiteSpace(failure)) { onFailure?.Invoke(failure); yield break; }
         try
         {
@@ -77,7 +74,7 @@ public static class StaffService
     public static IEnumerator Delete(string userId, string confirmation, string reason, Action onSuccess, Action<string> onFailure)
     {
         var body = Encoding.UTF8.GetBytes(JsonUtility.ToJson(new ConfirmRequest { confirmation = confirmation, reason = reason }));
-        return Send("DELETE", "/api/admin/users/" + Escape(userId), body, _ => onSuccess?.Invoke(), onFailure);
+        return PlayerProfileService.SendRaw("DELETE", "/api/admin/users/" + Escape(userId), body, _ => onSuccess?.Invoke(), onFailure);
     }
 
     static IEnumerator SendUser(string method, string path, object payload, Action<StaffUserDto> onSuccess, Action<string> onFailure)
@@ -85,7 +82,7 @@ public static class StaffService
         string json = null;
         string failure = null;
         var body = Encoding.UTF8.GetBytes(JsonUtility.ToJson(payload));
-        yield return Send(method, path, body, request => json = request.downloadHandler.text, error => failure = error);
+        yield return PlayerProfileService.SendRaw(method, path, body, request => json = request.downloadHandler.text, error => failure = error);
         if (!string.IsNullOrWhiteSpace(failure)) { onFailure?.Invoke(failure); yield break; }
         try
         {
@@ -100,57 +97,10 @@ public static class StaffService
         }
     }
 
-    static IEnumerator Send(string method, string path, byte[] body, Action<UnityWebRequest> onSuccess, Action<string> onFailure)
-    {
-        if (!AuthSession.UsesServerProfile ||
-            string.IsNullOrWhiteSpace(AuthSession.AccessToken) ||
-            AuthSession.HasExpired)
-        {
-            onFailure?.Invoke("Your session has expired. Please sign in again.");
-            yield break;
-        }
-
-        using var request = new UnityWebRequest(BaseUrl + path, method);
-        if (body != null)
-        {
-            request.uploadHandler = new UploadHandlerRaw(body);
-            request.SetRequestHeader("Content-Type", "application/json");
-        }
-        request.downloadHandler = new DownloadHandlerBuffer();
-        request.timeout = TimeoutSeconds;
-        request.SetRequestHeader("Authorization", "Bearer " + AuthSession.AccessToken);
-        request.SetRequestHeader("Accept", "application/json");
-
-        yield return request.SendWebRequest();
-        if (request.result == UnityWebRequest.Result.Success && request.responseCode >= 200 && request.responseCode < 300)
-        {
-            onSuccess?.Invoke(request);
-            yield break;
-        }
-
-        if (request.responseCode == 401)
-        {
-            onFailure?.Invoke("Your session has expired. Please sign in again.");
-            yield break;
-        }
-
-        string message = null;
-        try
-        {
-            var error = JsonUtility.FromJson<ApiError>(request.downloadHandler?.text ?? string.Empty);
-            message = error?.message;
-            if (string.IsNullOrWhiteSpace(message)) message = error?.error;
-            if (string.IsNullOrWhiteSpace(message)) message = error?.title;
-        }
-        catch { }
-        onFailure?.Invoke(string.IsNullOrWhiteSpace(message) ? "Could not reach the staff service." : message);
-    }
-
     static string Escape(string value) => UnityWebRequest.EscapeURL(value ?? string.Empty);
 
     [Serializable] sealed class MuteRequest { public string kind; public int minutes; }
     [Serializable] sealed class ValueRequest { public string field; public int value; }
     [Serializable] sealed class RoleRequest { public string role; public int days; }
     [Serializable] sealed class ConfirmRequest { public string confirmation; public string reason; }
-    [Serializable] sealed class ApiError { public string message; public string error; public string title; }
 }
