@@ -16,6 +16,12 @@ public class AiMatchTests
         for (int step = 0; step < 400 && !game.Screen.Contains("button [NEW GAME"); step++)
         {
             string screen = game.Screen;
+            string trump = game.Lines.SkipWhile(line => line != "TRUMP").FirstOrDefault(line => line.StartsWith("card "));
+            if (trump != null && game.HandCards().Contains(trump[5..]) && (screen.Contains("button [TAKE [T]]") || Status(game).Contains("choose a card")))
+            {
+                game.Do("click CardStack/CardViewPrefab(Clone)"); // the trump shown beside the deck is not a card of the hand
+                Assert.DoesNotContain("(selected)", game.Screen);
+            }
             if (screen.Contains("button [TAKE [T]]"))
             {
                 foreach (string card in game.HandCards())
@@ -59,7 +65,7 @@ public class AiMatchTests
     public void AnOfflineMatchIsDealtPlayedToItsEndAndSettledAsTheGameSays()
     {
         var game = new Game().Offline();
-        UnityEngine.Random.InitState(1);
+        UnityEngine.Random.InitState(2); // a deal in which the player draws the trump
         game.Do("click PLAY AGAINST AI", "click 100").WaitFor("PRESS READY — BET 100 COINS");
         game.Do("click READY");
         Assert.Equal(6, game.HandCards().Count);
@@ -81,6 +87,24 @@ public class AiMatchTests
         game.Do("click SURRENDER");
         Assert.Contains("You surrendered - 100 Coins lost", game.Screen);
         Assert.Equal(coins - 100, PlayerDataStore.Data.coins);
+        game.Do("key r");
+        Assert.Contains("button [SURRENDER]", game.Screen);
+        Assert.Equal(coins - 200, PlayerDataStore.Data.coins);
+    }
+
+    [Fact]
+    public void ASwipedTrumpOfTheAttacksRankBeatsItThoughResendIsOffered()
+    {
+        var game = new Game().Offline();
+        game.Do("click PLAY AGAINST AI", "click PRACTICE").WaitFor("button [READY]");
+        UnityEngine.Random.InitState(109); // the AI opens with 9♠; hearts are trumps and the player holds 9♥
+        game.Do("click READY");
+        game.WaitFor("Defend, or Take [T]");
+        game.Do("click 9♥");
+        Assert.Contains("button [RESEND]", game.Screen);
+        game.Do("swipe 9♥");
+        Assert.Contains("Opponent is thinking...", game.Screen);
+        Assert.DoesNotContain("9♥", game.HandCards());
     }
 
     [Fact]

@@ -47,13 +47,18 @@ public class AuthTests
     [Fact]
     public void AnExpiredSessionReturnsToTheSignInScreen()
     {
-        using var server = new Server(tokenSeconds: 1);
+        using var server = new Server(tokenSeconds: 2);
         var game = new Game(server);
         game.SignIn("alice", "alice123");
-        Thread.Sleep(1300);
+        Thread.Sleep(2300);
         game.Do("click MULTIPLAYER");
         game.WaitFor("Your session has expired. Please sign in again.");
         Assert.Contains("button [SIGN IN]", game.Screen);
+
+        // signed in again, the room list is polled again
+        server.Login("bob", "bob123").Post("/api/rooms", new { name = "Bob Table", maxPlayers = 2, bet = 50, deckSize = 24, isPrivate = false, password = "" });
+        game.Do("type Password alice123", "click SIGN IN", "click MULTIPLAYER");
+        game.WaitFor("Bob Table", 1);
     }
 
     [Fact]
@@ -75,6 +80,8 @@ public class AuthTests
         Assert.Contains("ABOUT DURAK ROYALE", game.Screen);
         game.Do("click CLOSE", "click LOG OUT", "click PLAY OFFLINE", "click CoinBalance/+", "click 1,000 COINS");
         game.WaitFor("The coin exchange requires a connected account");
+        game.Do("click CLOSE", "click CoinBalance/+", "click 1,000 COINS");
+        game.WaitFor("The coin exchange requires a connected account", 1); // above the reopened dialog
         game.Do("click CLOSE");
         Assert.Contains("COINS 1,000", game.Screen);
         game.Do("click QUIT GAME");

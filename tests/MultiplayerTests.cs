@@ -53,7 +53,10 @@ public class MultiplayerTests
     public void HostCreatesPrivateRoomBobJoinsWithPasswordAndTheMatchStarts()
     {
         using var server = new Server();
-        var game = new Game(server).SignIn("alice", "alice123");
+        var game = new Game(server).Offline();
+        game.Do("click PLAY AGAINST AI", "click PRACTICE").WaitFor("button [READY]"); // the match screen is first shown offline
+        game.Do("click BACK", "click LOG OUT");
+        game.SignIn("alice", "alice123");
         Api bob = server.Login("bob", "bob123");
 
         game.Do("click MULTIPLAYER", "click CREATE ROOM", "type RoomName ab", "click CREATE");
@@ -74,6 +77,7 @@ public class MultiplayerTests
         game.Do("click START MATCH");
         game.WaitFor("card ", 5);
         Assert.Equal(6, game.HandCards().Count);
+        Assert.Contains("alice", game.Lines); // the player's own badge
         Assert.Equal(4750, Coins(bob));
     }
 
@@ -94,7 +98,7 @@ public class MultiplayerTests
         Assert.Contains("Enter the room password to join", game.WaitFor("PRIVATE ROOM", 1));
         game.Do("type Password wrong", "click JOIN");
         game.WaitFor("Wrong room password", 2);
-        game.Do("type Password open1234", "click JOIN");
+        game.Do("type Password  open1234", "click JOIN"); // typed with a leading space
         string lobby = game.WaitFor("MARTA DEN", 2);
         Assert.Contains("ALICE", lobby);
         Assert.Contains("2 / 3 PLAYERS • WAITING FOR HOST", lobby);
@@ -111,6 +115,9 @@ public class MultiplayerTests
 
         game.Do("click LOG OUT").WaitFor("button [SIGN IN]");
         Assert.Equal(1, Room(marta, "Bob Table").GetProperty("playerCount").GetInt32());
+        game.Do("click PLAY OFFLINE", "click MULTIPLAYER");
+        Assert.DoesNotContain("Bob Table", game.Screen); // no rooms of the last account
+        game.Do("click LOG OUT");
 
         // the second sign-in polls the room list again
         server.Login("admin", "admin123").Post("/api/rooms", new { name = "Admin Hall", maxPlayers = 2, bet = 10, deckSize = 24, isPrivate = false, password = "" });

@@ -79,6 +79,11 @@ public class PictureTests
             Assert.Equal(HttpStatusCode.NotFound, alice.Send(HttpMethod.Get, "/api/player/profile-picture").StatusCode);
             Assert.Equal("", alice.Get("/api/player/profile").GetProperty("profilePictureId").GetString());
             Assert.Null(PlayerDataStore.ProfileAvatarSprite);
+
+            UnityEngine.Object.FindAnyObjectByType<ProfileAvatarPicker>().OnPointerClick(new UnityEngine.EventSystems.PointerEventData { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left });
+            game.Session.Execute("click SHOP"); // leaving the home page while the picture uploads
+            game.Do("click BACK", "click Avatar");
+            game.WaitFor("Profile picture updated");
         }
         finally { Game.PickFile(""); }
     }

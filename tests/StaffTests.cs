@@ -82,6 +82,12 @@ public class StaffTests
         Assert.Contains("bob • VIP • RANK 1", game.Screen);
         Assert.Contains("• BANNED", game.Screen);
         Assert.True(Staff(admin, "bob").GetProperty("isBanned").GetBoolean());
+
+        // the next sign-in starts with no player selected
+        game.Do("click LOG OUT").SignIn("admin", "admin123");
+        game.Do("click ADMIN MENU", "type Value 5", "click SET COINS");
+        game.WaitFor("Select a player first", 1);
+        Assert.Equal(4321, Staff(admin, "bob").GetProperty("coins").GetInt32());
     }
 
     [Fact]

@@ -274,7 +274,7 @@ public sealed partial class MainMenuController : MonoBehaviour
             toast.GetComponent<RectTransform>().anchoredPosition=new Vector2(0,55);
             toastText=Text(toast.transform,"Text","",new Vector2(.5f,.5f),Vector2.zero,new Vector2(540,45),17,TextAlignmentOptions.Center);
         }
-        toastText.text=message;toast.SetActive(true);CancelInvoke(nameof(HideToast));Invoke(nameof(HideToast),3);
+        toastText.text=message;toast.SetActive(true);toast.transform.SetAsLastSibling();CancelInvoke(nameof(HideToast));Invoke(nameof(HideToast),3);
     }
     void HideToast(){if(toast!=null)toast.SetActive(false);}
 

@@ -107,6 +107,10 @@ public sealed partial class MainMenuController : MonoBehaviour
         menuRoot.SetActive(authenticated);
         if (!authenticated) return;
         Destroy(menuRoot);
+        roomPollRoutine = null;
+        rooms.Clear();
+        lobbyRoom = pendingPrivateRoom = null;
+        selectedModUser = selectedAdminUser = null;
         Build();
         menuRoot.transform.SetAsLastSibling();
         ShowPage(homePage);

@@ -294,6 +294,6 @@ public sealed partial class MainMenuController : MonoBehaviour
     void SubmitPrivateJoin()
     {
         if(pendingPrivateRoom==null||roomRequestBusy)return;
-        StartCoroutine(JoinRoomRequest(pendingPrivateRoom,joinPasswordInput.text));
+        StartCoroutine(JoinRoomRequest(pendingPrivateRoom,joinPasswordInput.text.Trim()));
     }
 }

@@ -545,7 +545,7 @@ public class GameManager : MonoBehaviour
     {
         AnimateXpBar();
         UpdateTurnTimer();
-        if (!matchStarted) return;
+        if (!matchStarted && !gameOver) return;
 
         Keyboard keyboard = Keyboard.current;
         if (keyboard == null)
@@ -823,6 +823,7 @@ public class GameManager : MonoBehaviour
             opponentEmoteText.transform.parent.gameObject.SetActive(false);
         }
         ClearTable();
+        RefreshPlayerIdentity();
         player.Clear(); ai.Clear(); deck = null; matchStarted = true; gameOver = false;
         busy = true; playerAttacks = false; awaitingDefense = aiTaking = false;
         ClearHandCards(playerHandContainer, playerBadge);
@@ -1391,7 +1392,7 @@ public class GameManager : MonoBehaviour
     {
         int index = FirstUncovered(); if (index < 0) return;
 
-        if (CanPlayerTransfer(selected.Card))
+        if (CanPlayerTransfer(selected.Card) && !CanBeat(selected.Card, attacks[index].Card))
         {
             RecordServerAction("play", selected.Card);
             AddAttack(TakeSelected());
@@ -2794,7 +2795,7 @@ public class GameManager : MonoBehaviour
         back.localScale = Vector3.one * 1.02f;
         back.localRotation = Quaternion.Euler(0f, 0f, 2f);
         trumpDisplay = Instantiate(cardViewPrefab, deckDisplay);
-        trumpDisplay.Setup(trumpCard, this,
+        trumpDisplay.Setup(trumpCard, null,
             PlayerDataStore.SelectedCardSkin);
         var trumpRect=trumpDisplay.GetComponent<RectTransform>();
         trumpRect.pivot=trumpRect.anchorMin=trumpRect.anchorMax=new Vector2(.5f,.5f);

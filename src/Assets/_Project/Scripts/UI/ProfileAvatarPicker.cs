@@ -51,6 +51,11 @@ public sealed class ProfileAvatarPicker : MonoBehaviour, IPointerEnterHandler, I
         BuildHoverOverlay(); RefreshPortrait();
     }
 
+    private void OnDisable()
+    {
+        busy = false;
+    }
+
     public void OnPointerEnter(PointerEventData eventData)
     {
         if (hoverOverlay != null && !busy) hoverOverlay.SetActive(true);

@@ -234,10 +234,12 @@ public static class PlayerDataStore
         for (int y = 0; y < size; y++)
             for (int x = 0; x < size; x++)
                 square[y * size + x] = pixels[(bottom + y * side / size) * source.width + left + x * side / size];
+        Object.Destroy(source);
         var texture = new Texture2D(size, size, TextureFormat.RGBA32, false);
         texture.SetPixels(square);
         texture.Apply();
         byte[] encoded = texture.EncodeToPNG();
+        Object.Destroy(texture);
         if (encoded.Length > MaxAvatarBytes)
         {
             error = "The processed profile picture must be 1 MB or smaller.";
