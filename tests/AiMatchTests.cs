@@ -16,7 +16,7 @@ public class AiMatchTests
         for (int step = 0; step < 400 && !game.Screen.Contains("button [NEW GAME"); step++)
         {
             string screen = game.Screen;
-            string trump = game.Lines.SkipWhile(line => line != "TRUMP").FirstOrDefault(line => line.StartsWith("card "));
+            string trump = screen.Split('\n').SkipWhile(line => line != "TRUMP").FirstOrDefault(line => line.StartsWith("card "));
             if (trump != null && game.HandCards().Contains(trump[5..]) && (screen.Contains("button [TAKE [T]]") || Status(game).Contains("choose a card")))
             {
                 game.Do("click CardStack/CardViewPrefab(Clone)"); // the trump shown beside the deck is not a card of the hand

@@ -141,7 +141,6 @@ public sealed partial class MainMenuController : MonoBehaviour
     private void CompleteLogOut()
     {
         StopAllCoroutines();
-        roomPollRoutine = null;
         progressionRequestBusy = staffRequestBusy = roomRequestBusy = false;
         AuthSession.End();
         menuRoot.SetActive(false);
@@ -151,7 +150,6 @@ public sealed partial class MainMenuController : MonoBehaviour
     {
         if (!PlayerProfileService.IsSessionExpiredError(message)) return false;
         StopAllCoroutines();
-        roomPollRoutine = null;
         progressionRequestBusy = staffRequestBusy = roomRequestBusy = false;
         currentRoomId = string.Empty;
         if (gameManager != null) gameManager.enabled = false;
