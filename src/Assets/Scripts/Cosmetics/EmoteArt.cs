@@ -24,9 +24,9 @@ public static class EmoteArt
         if (!string.IsNullOrEmpty(emote.resourcePath))
         {
             if (authored.TryGetValue(emote.id, out Sprite art) && art != null) return art;
-            Texture2D art2D = Resources.Load<Texture2D>(emote.resourcePath);
-            if (art2D == null) return null;
-            art = Sprite.Create(art2D, new Rect(0f, 0f, art2D.width, art2D.height), new Vector2(0.5f, 0.5f), 100f);
+            Texture2D texture = Resources.Load<Texture2D>(emote.resourcePath);
+            if (texture == null) return null;
+            art = Sprite.Create(texture, new Rect(0f, 0f, texture.width, texture.height), new Vector2(0.5f, 0.5f), 100f);
             art.name = emote.id;
             authored[emote.id] = art;
             return art;
@@ -42,11 +42,11 @@ public static class EmoteArt
         float cellWidth = atlas.width / (float)Columns;
         float cellHeight = atlas.height / (float)Rows;
         float cellSize = Mathf.Min(cellWidth, cellHeight);
-        int column = emote.atlasIndex / Columns;
-        int row = emote.atlasIndex % Columns;
-        int textureRow = Rows - 1 - column;
-        float left = row * cellWidth + (cellWidth - cellSize) * 0.5f;
-        float bottom = (cellHeight - cellSize) * (column == 1 ? 0.75f : 0.5f);
+        int row = emote.atlasIndex / Columns;
+        int column = emote.atlasIndex % Columns;
+        int textureRow = Rows - 1 - row;
+        float left = column * cellWidth + (cellWidth - cellSize) * 0.5f;
+        float bottom = (cellHeight - cellSize) * (row == 1 ? 0.75f : 0.5f);
         float y = textureRow * cellHeight + bottom;
         Sprite sprite = Sprite.Create(
             atlas,

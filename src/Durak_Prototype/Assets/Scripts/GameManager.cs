@@ -125,12 +125,12 @@ public class GameManager : MonoBehaviour
     MultiplayerSeat FindMultiplayerSeat(string id) =>
         multiplayerSeats.Find(seat => string.Equals(seat.id, id, System.StringComparison.Ordinal));
 
-    void SetCompactMultiplayerLayout(bool enabled)
+    void SetCompactMultiplayerLayout(bool compact)
     {
-        compactMultiplayerLayout = enabled;
-        opponentHandContainer.gameObject.SetActive(!enabled);
+        compactMultiplayerLayout = compact;
+        opponentHandContainer.gameObject.SetActive(!compact);
 
-        if (multiplayerSeatsRoot == null && enabled)
+        if (multiplayerSeatsRoot == null && compact)
         {
             multiplayerSeatsRoot = new GameObject("MultiplayerSeats",
                 typeof(RectTransform)).GetComponent<RectTransform>();
@@ -143,10 +143,10 @@ public class GameManager : MonoBehaviour
         }
         if (multiplayerSeatsRoot != null)
         {
-            multiplayerSeatsRoot.gameObject.SetActive(enabled);
+            multiplayerSeatsRoot.gameObject.SetActive(compact);
         }
 
-        if (compactPlayerRank == null && enabled)
+        if (compactPlayerRank == null && compact)
         {
             compactPlayerRank = MakePanel(playerBadge, "CompactRank",
                 new Vector2(0.5f, 0.5f), new Vector2(-76f, 13f),
@@ -156,7 +156,7 @@ public class GameManager : MonoBehaviour
         }
         if (compactPlayerRank != null)
         {
-            compactPlayerRank.gameObject.SetActive(enabled);
+            compactPlayerRank.gameObject.SetActive(compact);
         }
     }
 
@@ -968,8 +968,7 @@ public class GameManager : MonoBehaviour
             ApplyMultiplayerOpponentIdentity(opponent);
         }
 
-        bool roundAdvanced = newVersion;
-        if (roundAdvanced)
+        if (newVersion)
         {
             ClearTable();
             player.Clear();
@@ -982,10 +981,10 @@ public class GameManager : MonoBehaviour
             foreach (MultiplayerOpponentDto entry in state.opponents ?? System.Array.Empty<MultiplayerOpponentDto>())
                 parts.Add(entry.username + ": " + (entry.finished ? "OUT" : entry.handCount.ToString()));
             multiplayerOpponentSummary = parts.Count == 0 ? "NONE" : string.Join("  /  ", parts);
-            if (TryParseMultiplayerCard(state.trumpCard, out Card trump))
+            if (TryParseMultiplayerCard(state.trumpCard, out Card parsedTrump))
             {
-                trumpCard = trump;
-                this.trump = trump.Suit;
+                trumpCard = parsedTrump;
+                trump = parsedTrump.Suit;
                 BuildDeckDisplay();
             }
             foreach (MultiplayerTablePairDto pair in state.table ?? System.Array.Empty<MultiplayerTablePairDto>())
@@ -1482,8 +1481,7 @@ public class GameManager : MonoBehaviour
         if (playerEmoteText != null)
         {
             DisplayEmoteVisual(playerEmoteImage, playerEmoteText, emote, emote.message, false);
-            GameObject playerEmote = playerEmoteText.transform.parent.gameObject;
-            playerEmote.SetActive(true);
+            playerEmoteText.transform.parent.gameObject.SetActive(true);
         }
         StartCoroutine(HideEmoteAfterDelay());
     }
@@ -1531,8 +1529,7 @@ public class GameManager : MonoBehaviour
 
     public void ShowOpponentEmote(string message)
     {
-        EmoteDefinition catalogue = EmoteArt.ByMessage(message);
-        ShowOpponentEmote(catalogue, message);
+        ShowOpponentEmote(EmoteArt.ByMessage(message), message);
     }
 
     void ShowOpponentEmote(EmoteDefinition emote)
@@ -1545,8 +1542,7 @@ public class GameManager : MonoBehaviour
         if (opponentEmoteText == null) return;
         DisplayEmoteVisual(opponentEmoteImage, opponentEmoteText,
             emote, fallbackMessage, true);
-        GameObject opponentEmote = opponentEmoteText.transform.parent.gameObject;
-        opponentEmote.SetActive(true);
+        opponentEmoteText.transform.parent.gameObject.SetActive(true);
         StartCoroutine(HideOpponentEmoteAfterDelay());
     }
 
@@ -1709,9 +1705,9 @@ public class GameManager : MonoBehaviour
     void SuccessfulRound()
     {
         if (!AllCovered()) return;
-        bool attackerWon = playerAttacks;
-        Refill(attackerWon); ClearTable();
-        playerAttacks = !attackerWon;
+        bool playerWasAttacker = playerAttacks;
+        Refill(playerWasAttacker); ClearTable();
+        playerAttacks = !playerWasAttacker;
         busy = awaitingDefense = false;
         Continue(playerAttacks ? "Your attack — choose a card" : "Opponent attacks");
         if (!gameOver && !playerAttacks) StartCoroutine(AiOpen(token));
@@ -2479,7 +2475,7 @@ public class GameManager : MonoBehaviour
         RebuildEmoteMenu();
         emoteMenu.SetActive(false);
         takeButton = MakeButton(canvas.transform, "Take", "TAKE  [T]", Vector2.zero, TakeCards);
-        PlaceBottomRight(takeButton, new Vector2(-445,44), new Vector2(130,58));
+        PlaceBottomRight(takeButton, new Vector2(-BottomSideButtonInset,44), new Vector2(130,58));
         transferButton = MakeButton(canvas.transform, "Transfer", "RESEND", Vector2.zero, TransferSelected);
         PlaceBottomRight(transferButton, new Vector2(-300,44), new Vector2(140,58));
         passButton = MakeButton(canvas.transform, "Pass", "PASS  [SPACE]", Vector2.zero, PassAttack);
@@ -2740,10 +2736,10 @@ public class GameManager : MonoBehaviour
         turnTimer.fillClockwise = true;
         turnTimer.fillAmount = 1f;
         turnTimer.raycastTarget = false;
-        Image mask = MakePanel(badge.transform, "AvatarBacking", new Vector2(.5f,.5f),
+        Image avatarBacking = MakePanel(badge.transform, "AvatarBacking", new Vector2(.5f,.5f),
             new Vector2(0,13), new Vector2(84,84), new Color(.018f,.075f,.059f,1)).GetComponent<Image>();
-        mask.sprite = AvatarCircleSprite();
-        mask.raycastTarget = false;
+        avatarBacking.sprite = AvatarCircleSprite();
+        avatarBacking.raycastTarget = false;
         GameObject maskedRoot = MakePanel(badge.transform, "AvatarMask", new Vector2(.5f,.5f), new Vector2(0,13), new Vector2(80,80), Color.white);
         Image circle = maskedRoot.GetComponent<Image>();
         circle.sprite = AvatarCircleSprite(); circle.raycastTarget = false;
@@ -2821,7 +2817,7 @@ public class GameManager : MonoBehaviour
         shadow.effectDistance=new Vector2(0,-5);
     }
 
-    static TextMeshProUGUI MakeText(Transform p, string name, Vector2 anchor, Vector2 pos, Vector2 size, float font)
+    static TextMeshProUGUI MakeText(Transform p, string name, Vector2 anchor, Vector2 pos, Vector2 size, float fontSize)
     {
         GameObject go = new GameObject(name, typeof(RectTransform), typeof(CanvasRenderer), typeof(TextMeshProUGUI));
         go.transform.SetParent(p, false);
@@ -2829,7 +2825,7 @@ public class GameManager : MonoBehaviour
         r.anchorMin = r.anchorMax = anchor; r.anchoredPosition = pos; r.sizeDelta = size;
         var t = go.GetComponent<TextMeshProUGUI>();
         RoyalTheme.ConfigureText(t);
-        t.alignment = TextAlignmentOptions.Center; t.fontSize = font;
+        t.alignment = TextAlignmentOptions.Center; t.fontSize = fontSize;
         return t;
     }
 

@@ -29,7 +29,7 @@ public sealed class ProfileAvatarPicker : MonoBehaviour, IPointerEnterHandler, I
         {
             if (circleSprite != null && circleSprite.texture != null)
                 return circleSprite;
-            var overlay = new Texture2D(64, 64, TextureFormat.RGBA32, false)
+            var texture = new Texture2D(64, 64, TextureFormat.RGBA32, false)
             {
                 name = "ProfileAvatarCircle",
                 filterMode = FilterMode.Bilinear,
@@ -38,8 +38,8 @@ public sealed class ProfileAvatarPicker : MonoBehaviour, IPointerEnterHandler, I
             };
             var pixels = new Color[64 * 64]; var center = new Vector2(31.5f, 31.5f); const float radius = 31f;
             for (int y = 0; y < 64; y++) for (int x = 0; x < 64; x++) pixels[y * 64 + x] = new Color(1, 1, 1, Mathf.Clamp01(radius - Vector2.Distance(new Vector2(x, y), center) + .5f));
-            overlay.SetPixels(pixels); overlay.Apply(false, true);
-            circleSprite = Sprite.Create(overlay, new Rect(0, 0, 64, 64), new Vector2(.5f, .5f), 100f);
+            texture.SetPixels(pixels); texture.Apply(false, true);
+            circleSprite = Sprite.Create(texture, new Rect(0, 0, 64, 64), new Vector2(.5f, .5f), 100f);
             circleSprite.name = "ProfileAvatarCircle"; circleSprite.hideFlags = HideFlags.HideAndDontSave;
             return circleSprite;
         }

@@ -205,8 +205,8 @@ public static class RoyalButtonSkin
             if (cached != null && cached.texture != null) return cached;
             sprites.Remove(kind);
         }
-        var (top, bottom) = Palette(kind);
-        var sprite = RoyalUiArt.Panel(96, 48, 13, 2, top, bottom, "RoyalButton_" + kind);
+        var (fill, edge) = Palette(kind);
+        var sprite = RoyalUiArt.Panel(96, 48, 13, 2, fill, edge, "RoyalButton_" + kind);
         sprites[kind] = sprite;
         return sprite;
     }
@@ -260,8 +260,8 @@ public static class RoyalButtonSkin
 
     static Sprite CreateGlassPanel(bool row)
     {
-        var topColor = row ? RoyalTheme.WithAlpha(RoyalTheme.Green, .95f) : RoyalTheme.WithAlpha(RoyalTheme.DeepSoft, .96f);
-        return RoyalUiArt.Panel(96, 64, 10, 2, topColor, RoyalTheme.WithAlpha(RoyalTheme.Hairline, .82f), row ? "LobbyRow" : "LobbyPanel");
+        var fill = row ? RoyalTheme.WithAlpha(RoyalTheme.Green, .95f) : RoyalTheme.WithAlpha(RoyalTheme.DeepSoft, .96f);
+        return RoyalUiArt.Panel(96, 64, 10, 2, fill, RoyalTheme.WithAlpha(RoyalTheme.Hairline, .82f), row ? "LobbyRow" : "LobbyPanel");
     }
 
     static Sprite CreateIdentityGlass()
@@ -349,7 +349,7 @@ public static class RoyalButtonSkin
         return Vector2.Distance(new Vector2(x, y), new Vector2(cx, cy)) - radius;
     }
 
-    static (Color top, Color bottom) Palette(RoyalButtonKind kind)
+    static (Color fill, Color edge) Palette(RoyalButtonKind kind)
     {
         switch (kind)
         {

@@ -1,7 +1,7 @@
 using TMPro;
 using UnityEngine;
 
-/// Tokeni · Royal dark palette. Keep object names/layout unchanged; this is the visual system.
+/// Design tokens · Royal dark palette: the visual system.
 public static class RoyalTheme
 {
     public static readonly Color Ink = Hex("071B16");
@@ -37,13 +37,13 @@ public static class RoyalTheme
     {
         if (text == null) return;
         text.richText = false; text.colorGradientPreset = null;
-        Color left,right;
+        Color top,bottom;
         switch (role?.Trim().ToUpperInvariant())
         {
-            case "VIP": left=Hex("B4FFCC"); right=Hex("25DB65"); break;
-            case "VIP+": left=Hex("FFF4B0"); right=Hex("FFB31F"); break;
+            case "VIP": top=Hex("B4FFCC"); bottom=Hex("25DB65"); break;
+            case "VIP+": top=Hex("FFF4B0"); bottom=Hex("FFB31F"); break;
             // Mod and Admin share the red moderator treatment.
-            case "MOD": case "ADMIN": left=Hex("FF8585"); right=Hex("FF202F"); break;
+            case "MOD": case "ADMIN": top=Hex("FF8585"); bottom=Hex("FF202F"); break;
             default:
                 // Member and unknown roles use the default label color instead of
                 // inheriting the red profile name gradient from the scene.
@@ -53,7 +53,7 @@ public static class RoyalTheme
                 return;
         }
         text.color = Color.white;
-        text.colorGradient = new VertexGradient(left,left,right,right);
+        text.colorGradient = new VertexGradient(top,top,bottom,bottom);
         text.enableVertexGradient = true;
     }
 

@@ -93,10 +93,10 @@ public static class PlayerDataStore
     public static bool Buy(EmoteDefinition emote)
     {
         PlayerData data = Data;
-        bool coins = emote.currency == EmoteCurrency.Coins;
-        if ((coins ? data.coins : data.diamonds) < emote.price)
+        bool paysWithCoins = emote.currency == EmoteCurrency.Coins;
+        if ((paysWithCoins ? data.coins : data.diamonds) < emote.price)
             return false;
-        if (coins) data.coins -= emote.price;
+        if (paysWithCoins) data.coins -= emote.price;
         else data.diamonds -= emote.price;
         if (!data.ownedEmotes.Contains(emote.id))
             data.ownedEmotes.Add(emote.id);
