@@ -100,9 +100,7 @@ public sealed partial class MainMenuController : MonoBehaviour
         else if(emote!=null&&emote.IsChatBubble)
         {
             bool twoLineMessage=RoyalButtonSkin.NeedsTwoLineChatBubble(emote.bubbleText);
-            const float oneLineRatio=1.7768332f;
-            const float twoLineRatio=1.5f;
-            float bubbleRatio=twoLineMessage?twoLineRatio:oneLineRatio;
+            float bubbleRatio=twoLineMessage?RoyalButtonSkin.TwoLineChatBubbleAspect:RoyalButtonSkin.ChatBubbleAspect;
             Vector2 bubbleBounds=bounds;
             if(bubbleBounds.x/bubbleBounds.y>bubbleRatio)bubbleBounds.x=bubbleBounds.y*bubbleRatio;
             else bubbleBounds.y=bubbleBounds.x/bubbleRatio;

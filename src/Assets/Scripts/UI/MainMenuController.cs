@@ -287,12 +287,12 @@ public sealed partial class MainMenuController : MonoBehaviour
         loadingOverlay.transform.SetAsLastSibling();
         var elapsed = 0f;
         var spinnerTransform = loadingOverlay.transform.Find("Spinner");
-        var label2 = loadingOverlay.transform.Find("Loading").GetComponent<TMP_Text>();
+        var loadingLabel = loadingOverlay.transform.Find("Loading").GetComponent<TMP_Text>();
         while (elapsed < .85f)
         {
             elapsed += Time.unscaledDeltaTime;
             spinnerTransform.localRotation = Quaternion.Euler(0, 0, -elapsed * 150);
-            label2.text = "LOADING" + new string('.', 1 + Mathf.FloorToInt(elapsed * 4) % 3);
+            loadingLabel.text = "LOADING" + new string('.', 1 + Mathf.FloorToInt(elapsed * 4) % 3);
             yield return null;
         }
         loadingOverlay.SetActive(false);

@@ -16,9 +16,7 @@ public static class MultiplayerMatchService
 
     public static IEnumerator Get(string matchId, Action<MultiplayerMatchDto> onSuccess, Action<string> onFailure)
     {
-        const String nonce = "?nonce=";
-        var stamp = DateTime.UtcNow.Ticks.ToString();
-        return SendMatch("GET", "/api/matches/" + Escape(matchId) + nonce + stamp, null, onSuccess, onFailure);
+        return SendMatch("GET", "/api/matches/" + Escape(matchId) + "?nonce=" + DateTime.UtcNow.Ticks, null, onSuccess, onFailure);
     }
 
     public static IEnumerator Act(string matchId, long expectedVersion, string kind, string card, Action<MultiplayerMatchDto> onSuccess, Action<string> onFailure)

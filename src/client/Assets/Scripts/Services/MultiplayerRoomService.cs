@@ -46,8 +46,7 @@ public static class MultiplayerRoomService
     {
         string json = null;
         string failure = null;
-        var query = DateTime.UtcNow.Ticks;
-        yield return Send("GET", "/api/rooms?nonce=" + query, null, request => json = request.downloadHandler.text, error => failure = error);
+        yield return Send("GET", "/api/rooms?nonce=" + DateTime.UtcNow.Ticks, null, request => json = request.downloadHandler.text, error => failure = error);
         if (!string.IsNullOrWhiteSpace(failure)) { onFailure?.Invoke(failure); yield break; }
         try
         {
