@@ -223,6 +223,7 @@ public static class PlayerDataStore
         var source = new Texture2D(2, 2, TextureFormat.RGBA32, false);
         if (bytes == null || bytes.Length == 0 || !source.LoadImage(bytes))
         {
+            Object.Destroy(source);
             error = "The selected image could not be read.";
             return false;
         }
