@@ -38,6 +38,13 @@ public class ProfileTests
         Assert.Contains("button [emoji_smile]", game.Screen);
         Assert.Contains("Well Played!", game.Screen);
         Assert.DoesNotContain("Good Game!", game.Screen);
+
+        // A second emote stays its full 2.5 s: the first one's timer does not hide it.
+        game.Do("click Well Played!");
+        game.Session.Wait(1.5);
+        game.Do("click EMOTES", "click Hmm...");
+        game.Session.Wait(1.5);
+        Assert.Contains("PLAYER\nHmm...", game.Screen);
     }
 
     [Fact]

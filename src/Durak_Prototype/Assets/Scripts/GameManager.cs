@@ -40,6 +40,7 @@ public class GameManager : MonoBehaviour
     readonly List<AiMatchActionDto> serverActions = new List<AiMatchActionDto>();
     static Sprite tableSprite, xpFluidSprite, avatarCircleSprite, avatarRingSprite, aiOpponentPortraitSprite;
     static Texture2D uiAtlas, avatarAtlas, rankAtlas, buttonAtlas;
+    static readonly Sprite[] rankSprites = new Sprite[10];
     static TMP_FontAsset emoteFont;
     [SerializeField] Transform playerHandContainer;
     [SerializeField] CardView cardViewPrefab;
@@ -55,6 +56,7 @@ public class GameManager : MonoBehaviour
     GameObject emoteMenu;
     TextMeshProUGUI playerEmoteText, opponentEmoteText;
     Image playerEmoteImage, opponentEmoteImage;
+    Coroutine hidePlayerEmote, hideOpponentEmote;
     RectTransform playerBadge, opponentBadge;
     CardView selected;
     int stakedCoins;
@@ -1483,7 +1485,8 @@ public class GameManager : MonoBehaviour
             DisplayEmoteVisual(playerEmoteImage, playerEmoteText, emote, emote.message, false);
             playerEmoteText.transform.parent.gameObject.SetActive(true);
         }
-        StartCoroutine(HideEmoteAfterDelay());
+        if (hidePlayerEmote != null) StopCoroutine(hidePlayerEmote);
+        hidePlayerEmote = StartCoroutine(HideEmoteAfterDelay());
     }
 
     IEnumerator SendMultiplayerEmote(EmoteDefinition emote)
@@ -1543,7 +1546,8 @@ public class GameManager : MonoBehaviour
         DisplayEmoteVisual(opponentEmoteImage, opponentEmoteText,
             emote, fallbackMessage, true);
         opponentEmoteText.transform.parent.gameObject.SetActive(true);
-        StartCoroutine(HideOpponentEmoteAfterDelay());
+        if (hideOpponentEmote != null) StopCoroutine(hideOpponentEmote);
+        hideOpponentEmote = StartCoroutine(HideOpponentEmoteAfterDelay());
     }
 
     static void DisplayEmoteVisual(Image image, TextMeshProUGUI label, EmoteDefinition emote,
@@ -2886,6 +2890,7 @@ public class GameManager : MonoBehaviour
         rank = Mathf.Clamp(rank, 1, 10);
         int column = rank <= 5 ? rank - 1 : rank - 6;
         int row = rank <= 5 ? 1 : 0;
-        return AtlasSprite(ref rankAtlas, "UI/RankAtlas", 5, 2, column, row);
+        if (rankSprites[rank - 1] == null) rankSprites[rank - 1] = AtlasSprite(ref rankAtlas, "UI/RankAtlas", 5, 2, column, row);
+        return rankSprites[rank - 1];
     }
 }
