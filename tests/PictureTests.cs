@@ -41,8 +41,12 @@ public class PictureTests
             AssertCentredSquare(PlayerDataStore.ProfileAvatarSprite);
 
             var restarted = new Game(null, game.DataPath).Offline();
-            AssertCentredSquare(PlayerDataStore.ProfileAvatarSprite);
+            Sprite restored = PlayerDataStore.ProfileAvatarSprite;
+            AssertCentredSquare(restored);
             Assert.Contains("picture Avatar/Portrait", restarted.Screen);
+            restarted.Do("click Avatar");
+            restarted.WaitFor("Profile picture updated");
+            Assert.True(restored == null, "the replaced picture was kept in memory");
 
             string text = Path.Combine(game.DataPath, "notes.txt");
             File.WriteAllText(text, "not an image");

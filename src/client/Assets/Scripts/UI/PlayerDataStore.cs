@@ -210,6 +210,7 @@ public static class PlayerDataStore
             return false;
         Directory.CreateDirectory(Path.GetDirectoryName(AvatarPath));
         File.WriteAllBytes(AvatarPath, pngBytes);
+        if (localAvatar != null) { Object.Destroy(localAvatar.texture); Object.Destroy(localAvatar); }
         localAvatar = CreateSprite(pngBytes, "LocalProfileAvatar");
         localAvatarLoaded = true;
         return true;
@@ -259,6 +260,7 @@ public static class PlayerDataStore
             return false;
         }
         error = null;
+        if (serverAvatar != null) { Object.Destroy(serverAvatar.texture); Object.Destroy(serverAvatar); }
         serverAvatar = sprite;
         serverAvatarId = id ?? string.Empty;
         return true;
@@ -268,7 +270,10 @@ public static class PlayerDataStore
     {
         var texture = new Texture2D(2, 2, TextureFormat.RGBA32, false) { name = name };
         if (bytes == null || bytes.Length == 0 || !texture.LoadImage(bytes))
+        {
+            Object.Destroy(texture);
             return null;
+        }
         Sprite sprite = Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), new Vector2(.5f, .5f), 100f);
         sprite.name = name;
         return sprite;
